@@ -364,6 +364,7 @@ namespace FensaTec.Ads
                 // Kept until the plugin sends "inthide" or "intFailed". A newer request overwrites
                 // it, and the older callback is then never run.
                 m_int_onFinish = onFinish;
+                m_currentInterstitialLocation = location;
                 AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
                 AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
                 // Asks the Java activity to show an interstitial. The result arrives
@@ -404,6 +405,7 @@ namespace FensaTec.Ads
             // Shares m_onFinish with ShowUserRequestedAd, so a playable and a rewarded request
             // cannot both be pending. The later request replaces the earlier callback.
             m_onFinish = onFinish;
+            m_currentPlayableAdLocation = location;
             AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
             // Uses the same "showvideo" request as rewarded ads. OnRewardedVideo completes both
@@ -431,6 +433,7 @@ namespace FensaTec.Ads
             // Only success reaches this callback. The plugin's "rewardedvideoFailed" message opens
             // a popup and leaves m_onFinish set, and the next request overwrites it.
             m_onFinish = onFinish;
+            m_currentAdRewardLocation = location;
             AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
             jo.Call("unityCallJava", "showvideo");
@@ -509,6 +512,21 @@ namespace FensaTec.Ads
         
         public void LoadBanner()
         {
+            // At its expiry DoesUserHaveFreeAdTime clears the end time and reloads the banner
+            // itself, so only a free time that still runs counts here.
+            bool freeTime = DoesUserHaveFreeAdTime() && m_freeNoAdsEndTime > 0;
+            if (m_adsEnabled && m_bannerAdsEnabled && !freeTime)
+            {
+                if (!m_bannerLoadingOrShowing)
+                {
+                    m_bannerLoadingOrShowing = true;
+                    m_bannerAdsProvider.LoadBanner();
+                }
+            }
+            else if (m_bannerLoadingOrShowing)
+            {
+                DestroyBanner();
+            }
         }
 
         public void SetBannerPosition(BannerPosition pos)

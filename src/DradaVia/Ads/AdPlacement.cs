@@ -1,0 +1,7 @@
+namespace DradaVia.Ads
+{
+    public class AdPlacement
+    {
+        public string name;
+    }
+}
