@@ -86,6 +86,7 @@ namespace FensaTec.Ads
         private bool m_firstTimeBannerInit = true;
         private float m_adReloadTime = AD_RELOAD_WAIT_TIME;
         private IEnumerator m_skippedWaitCoroutine;
+        private IEnumerator m_bannerReloadCoroutine;
         private AdsCheckCanShow m_adsCheckCanShow;
         private bool m_forceCheckForCrossPromoCounter;
         private Coroutine m_bannerCountDownTimerCoroutine;
@@ -354,11 +355,17 @@ namespace FensaTec.Ads
         /// <summary>
         /// Example with max 4: the counter starts at 4, so calls 1 to 4 decrement it to 0 and
         /// return false, and call 5 shows the ad and resets it to 4. A skipped call runs onFinish
-        /// at once, so callers always get their callback.
+        /// at once, so callers always get their callback. While ads are off or free time runs, a
+        /// call is skipped the same way and leaves the counter as it is.
         /// </summary>
         public bool TryToShowInterstitial(string location, Action onFinish = null)
         {
             Debug.Log("RewardedVideo TryToShowInterstitial");
+            if (!m_adsEnabled || DoesUserHaveFreeAdTime())
+            {
+                if (onFinish != null) onFinish();
+                return false;
+            }
             if (m_intshow_count <= 0)
             {
                 // Kept until the plugin sends "inthide" or "intFailed". A newer request overwrites
@@ -430,8 +437,8 @@ namespace FensaTec.Ads
         public bool ShowUserRequestedAd(string location, Action<VideoResult> onFinish)
         {
             Debug.Log("RewardedVideo ShowUserRequestedAd");
-            // Only success reaches this callback. The plugin's "rewardedvideoFailed" message opens
-            // a popup and leaves m_onFinish set, and the next request overwrites it.
+            // The plugin's "rewardedvideo" message completes this callback with Finished, and its
+            // "rewardedvideoFailed" message opens a popup and completes it with Failed.
             m_onFinish = onFinish;
             m_currentAdRewardLocation = location;
             AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
@@ -595,10 +602,13 @@ namespace FensaTec.Ads
         private void FailedLoadBanner()
         {
             m_bannerLoadingOrShowing = false;
-            // StopCoroutine is given a new iterator instance here, so it does not stop a reload
-            // that is already waiting. Each failure can add another pending reload.
-            MonoSingleton<CoroutineHelper>.Instance.StopCoroutine(WaitLoadBanner());
-            MonoSingleton<CoroutineHelper>.Instance.StartCoroutine(WaitLoadBanner());
+            // Stops a reload that is already waiting, so only one is ever pending.
+            if (m_bannerReloadCoroutine != null)
+            {
+                MonoSingleton<CoroutineHelper>.Instance.StopCoroutine(m_bannerReloadCoroutine);
+            }
+            m_bannerReloadCoroutine = WaitLoadBanner();
+            MonoSingleton<CoroutineHelper>.Instance.StartCoroutine(m_bannerReloadCoroutine);
         }
 
         #endregion
@@ -1043,6 +1053,11 @@ namespace FensaTec.Ads
                 if (msg.Equals("rewardedvideoFailed"))
                 {
                     PopUpBase.ShowPopup<PopUpInfo>("Prefabs/PopUps/PopUpInfo", NoConnectionClosed).Init("PopupNoConnection.NoAdToShow");
+                    if (AdsManager.instance.m_onFinish != null)
+                    {
+                        AdsManager.instance.m_onFinish(VideoResult.Failed);
+                        AdsManager.instance.m_onFinish = null;
+                    }
                 }
             }
 

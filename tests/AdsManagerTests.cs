@@ -126,6 +126,14 @@ public class AdsManagerTests : IDisposable
         {
             Assert.False(m_ads.TryToShowInterstitial("level"));
         }
+
+        m_ads.GiveFreeNoAdsTime(60000);
+        Assert.False(m_ads.TryToShowInterstitial("level", () => finished++));
+        m_ads.SetFreeNoAdsTime(0);
+        UnityPurchasing.TestPurchase(Market.NO_ADS_PRODUCT_ID);
+        Assert.False(m_ads.TryToShowInterstitial("level", () => finished++));
+        Assert.Equal(8, finished);
+        Assert.Equal(2, Printed("Android: unityCallJava int\n"));
     }
 
     [Fact]
@@ -139,7 +147,7 @@ public class AdsManagerTests : IDisposable
         result = null;
         AndroidJavaObject.hasAds = false;
         m_ads.ShowUserRequestedAd("shop", r => result = r);
-        Assert.Null(result);
+        Assert.Equal(VideoResult.Failed, result);
         Assert.Equal(1, Printed("PopUpInfo: PopupNoConnection.NoAdToShow"));
     }
 
@@ -291,7 +299,7 @@ public class AdsManagerTests : IDisposable
     {
         StartAds();
         VideoResult? result = null;
-        AndroidJavaObject.hasAds = false;
+        new AndroidJavaClass("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject>("currentActivity").Call("unitySetListener", (object)null);
         m_ads.ShowUserRequestedAd("shop", r => result = r);
 
         AdsManager.AndroidPluginCallback callback = new AdsManager.AndroidPluginCallback();
