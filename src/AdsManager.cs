@@ -588,7 +588,6 @@ namespace FensaTec.Ads
         private void BannerDisplayedSuccess()
         {
             m_bannerLoadingOrShowing = false;
-            m_bannerLoadingOrShowing = false;
             StopBannerCountDownTimer();
             LoadBanner();
         }
