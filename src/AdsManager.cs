@@ -93,7 +93,7 @@ namespace FensaTec.Ads
         private CrossPromotionDisplay m_crossPromotionCheckCanShow;
         private GDPRManager m_gdprManager;
         private Action<VideoResult> m_onFinish;
-        private Action m_int_onFinish;
+        private Action m_interstitialOnFinish;
 
         private static AdsManager instance;
 
@@ -350,8 +350,8 @@ namespace FensaTec.Ads
         /// first requests are skipped. A native interstitial is only requested once the counter
         /// reaches zero.
         /// </summary>
-        private int m_intshow_count;
-        private int m_intshow_max = 4;
+        private int m_interstitialShowCount;
+        private int m_interstitialShowMax = 4;
         /// <summary>
         /// Example with max 4: the counter starts at 4, so calls 1 to 4 decrement it to 0 and
         /// return false, and call 5 shows the ad and resets it to 4. A skipped call runs onFinish
@@ -366,22 +366,22 @@ namespace FensaTec.Ads
                 if (onFinish != null) onFinish();
                 return false;
             }
-            if (m_intshow_count <= 0)
+            if (m_interstitialShowCount <= 0)
             {
                 // Kept until the plugin sends "inthide" or "intFailed". A newer request overwrites
                 // it, and the older callback is then never run.
-                m_int_onFinish = onFinish;
+                m_interstitialOnFinish = onFinish;
                 m_currentInterstitialLocation = location;
                 AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
                 AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
                 // Asks the Java activity to show an interstitial. The result arrives
                 // asynchronously through AndroidPluginCallback.call.
                 jo.Call("unityCallJava", "int");
-                m_intshow_count = m_intshow_max;
+                m_interstitialShowCount = m_interstitialShowMax;
                 return true;
             } else
             {
-                m_intshow_count--;
+                m_interstitialShowCount--;
                 if (onFinish != null) onFinish();
                 return false;
             }
@@ -984,7 +984,7 @@ namespace FensaTec.Ads
             AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
             jo.Call("unitySetListener", new AndroidPluginCallback());
-            m_intshow_count = m_intshow_max;
+            m_interstitialShowCount = m_interstitialShowMax;
         }
 
         /// <summary>
@@ -993,10 +993,10 @@ namespace FensaTec.Ads
         /// </summary>
         public void OnIntFinish()
         {
-            if (m_int_onFinish != null)
+            if (m_interstitialOnFinish != null)
             {
-                m_int_onFinish();
-                m_int_onFinish = null;
+                m_interstitialOnFinish();
+                m_interstitialOnFinish = null;
             }
         }
 
@@ -1013,7 +1013,7 @@ namespace FensaTec.Ads
                 m_onFinish(VideoResult.Finished);
                 m_onFinish = null;
             }
-            m_intshow_count = m_intshow_max;
+            m_interstitialShowCount = m_interstitialShowMax;
         }
 
         private bool IsAdRunning()
