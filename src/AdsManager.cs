@@ -90,7 +90,7 @@ namespace FensaTec.Ads
         private AdsCheckCanShow m_adsCheckCanShow;
         private bool m_forceCheckForCrossPromoCounter;
         private Coroutine m_bannerCountDownTimerCoroutine;
-        private CrossPromotionDisplay m_crossPromotionCheckCanShow;
+        private CrossPromotionDisplay m_crossPromotionDisplay;
         private GDPRManager m_gdprManager;
         private Action<VideoResult> m_onFinish;
         private Action m_interstitialOnFinish;
@@ -113,7 +113,7 @@ namespace FensaTec.Ads
 
         public void SetCrossPromotionDisplay( CrossPromotionDisplay crossPromotionDisplay )
         {
-            m_crossPromotionCheckCanShow = crossPromotionDisplay;
+            m_crossPromotionDisplay = crossPromotionDisplay;
         }
 
         public void SetGDPRManager( GDPRManager gdprManager )
@@ -546,9 +546,9 @@ namespace FensaTec.Ads
             m_bannerAdsProvider.DestroyBanner();
             StopBannerCountDownTimer();
             m_bannerLoaded = false;
-            if (m_crossPromotionCheckCanShow != null)
+            if (m_crossPromotionDisplay != null)
             {
-                m_crossPromotionCheckCanShow.BannerDestroy();
+                m_crossPromotionDisplay.BannerDestroy();
             }
             m_bannerLoadingOrShowing = false;
         }
